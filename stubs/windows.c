@@ -108,7 +108,7 @@ static char *read_file(const char *path, long *size)
 }
 
 /* Calls visit with each published INF's full path and content until it returns nonzero. */
-static int each_published_inf(int (*visit)(const char *, const char *, long, const void *), const void *arg)
+static int each_published_inf(int (*visit)(const char *, const char *, long, void *), void *arg)
 {
     char dir[PATH_MAX], path[PATH_MAX];
     int found = 0;
@@ -129,7 +129,7 @@ static int each_published_inf(int (*visit)(const char *, const char *, long, con
 
 typedef struct { const char *data; long size; char *published; } SAME_INF;
 
-static int is_same_inf(const char *path, const char *content, long size, const void *arg)
+static int is_same_inf(const char *path, const char *content, long size, void *arg)
 {
     const SAME_INF *same = arg;
     if (size != same->size || memcmp(content, same->data, size)) return 0;
@@ -265,9 +265,9 @@ uint32_t CM_Locate_DevNode(uint32_t *DevInst, const char *pDeviceID, uint32_t Fl
     return CR_SUCCESS;
 }
 
-static int names_hardware_id(const char *path, const char *content, long size, const void *arg)
+static int names_hardware_id(const char *path, const char *content, long size, void *arg)
 {
-    DEVICE *device = (DEVICE *)arg;
+    DEVICE *device = arg;
     char ids[sizeof device->ids], *rest = ids, *each;
     snprintf(ids, sizeof ids, "%s", device->ids);
     while ((each = strsep(&rest, ";")))
