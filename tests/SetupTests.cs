@@ -18,6 +18,7 @@ namespace ElneDex.Tests
         static readonly string InstallLocation = Path.Combine("/usr/share/DravoliaMicro", DeviceName);
         readonly string work = Directory.CreateTempSubdirectory("elnedex").FullName;
         string Setup => Path.Combine(work, "setup");
+        string SetupExe => Path.Combine(Setup, "ElneDex.exe");
         string Windir => Path.Combine(work, "windows");
         string Log => Path.Combine(InstallLocation, "Setup.log");
         string Devices => File.ReadAllText(Path.Combine(Windir, "devices"));
@@ -36,7 +37,7 @@ namespace ElneDex.Tests
         {
             Directory.CreateDirectory(Setup);
             Directory.CreateDirectory(Path.Combine(Windir, "INF"));
-            File.Copy(Exe, Path.Combine(Setup, "ElneDex.exe"));
+            File.Copy(Exe, SetupExe);
             File.WriteAllText(Path.Combine(Windir, "devices"),
                 HwId + ";ROOT\\DRAVOLIA_TEST\tJalvenorTest Adapter\tDravolia Microsystems, Inc.\t\n" +
                 "PCI\\VEN_8086&DEV_A0ED\tUSB Host Controller\tGeneric USB xHCI\t\n");
@@ -73,11 +74,10 @@ namespace ElneDex.Tests
             return process.ExitCode;
         }
 
-        int Install(params string[] options) => Run(Path.Combine(Setup, "ElneDex.exe"), "10.0.19045", options);
+        int Install(params string[] options) => Run(SetupExe, "10.0.19045", options);
 
-        XElement[] UninstallValues() => XDocument.Load(Path.Combine(UninstallKey, "values.xml")).Root.Elements().ToArray();
-
-        string UninstallValue(string name) => UninstallValues().Single(v => (string)v.Attribute("name") == name).Value;
+        string UninstallValue(string name) => XDocument.Load(Path.Combine(UninstallKey, "values.xml")).Root.Elements()
+            .Single(v => (string)v.Attribute("name") == name).Value;
 
         [Fact]
         public void InstallBindsDeviceCopiesPackageAndRegistersUninstallEntry()
@@ -127,10 +127,10 @@ namespace ElneDex.Tests
         {
             Directory.Delete(Path.Combine(Setup, "drivers"), true);
             WriteSetup("Windows8.1-x64", HwId, "Yes");
-            Assert.Equal(0, Run(Path.Combine(Setup, "ElneDex.exe"), "6.3.9600"));
+            Assert.Equal(0, Run(SetupExe, "6.3.9600"));
             Assert.Equal(new[] { "oem0.inf" }, PublishedInfs);
 
-            Assert.Equal(0xf0, Run(Path.Combine(Setup, "ElneDex.exe"), "6.1.7601"));
+            Assert.Equal(0xf0, Run(SetupExe, "6.1.7601"));
             Assert.Contains(": The setup program can only run on Windows 8 or later version", File.ReadAllText(Log));
         }
 
