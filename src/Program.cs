@@ -199,7 +199,9 @@ namespace ElneDex
                     {
                         // The running executable and the INI are copied into installLocation so
                         // the uninstall entry can start them from there after the source media is
-                        // gone.
+                        // gone. They and the driver package are taken from the executable's folder,
+                        // whatever folder the setup program was started from.
+                        Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                         string processModule = Process.GetCurrentProcess().MainModule.ModuleName;
                         CopyInstaller(processModule, Path.Combine(installLocation, processModule));
                         File.Copy(iniFileName, Path.Combine(installLocation, iniFileName), true);
@@ -250,7 +252,8 @@ namespace ElneDex
             catch (Exception)
             {
                 // Each helper sets exitCode before rethrowing, so this switch picks the log
-                // message from the stage that failed.
+                // message from the stage that failed. Any other failure is an ERROR.
+                if (exitCode == EXIT_CODE.SUCCESS) exitCode = EXIT_CODE.ERROR;
                 switch (exitCode)
                 {
                     case EXIT_CODE.PLATFORM_UNSUPPORTED:
@@ -274,8 +277,8 @@ namespace ElneDex
             }
             finally
             {
-                // The exit code is set on every path, including failures, and stays 0 only when no
-                // helper changed it.
+                // The exit code is set on every path, including failures, and stays 0 only when
+                // nothing failed.
                 WriteLog("Setup is complete");
                 Environment.ExitCode = (int)exitCode;
             }
@@ -292,7 +295,7 @@ namespace ElneDex
                     }
                     else if (argument.StartsWith("/l="))
                     {
-                        logFileName = argument.Substring(3);
+                        logFileName = Path.GetFullPath(argument.Substring(3));
                     }
                     else
                     {
@@ -332,8 +335,9 @@ namespace ElneDex
                             // "DisplayName = My Device" into "DisplayName", "My", "Device". Keys
                             // other than DisplayName keep only their first word.
                             string[] parameter = iniLine.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
-                            // Section header lines such as "[Setup]" are skipped.
-                            if (!parameter[0].Contains("["))
+                            // Section header lines such as "[Setup]", blank lines and keys with
+                            // no value are skipped.
+                            if (parameter.Length > 1 && !parameter[0].Contains("["))
                             {
                                 if (parameter[0].CompareTo("DeviceName") == 0)
                                 {
@@ -413,6 +417,9 @@ namespace ElneDex
             }
             catch (Exception ex)
             {
+                // A log that could not be written is not tried again, so the catch and finally
+                // blocks of Main can still set the exit code.
+                logFileName = null;
                 exitCode = EXIT_CODE.ERROR;
                 throw ex;
             }
@@ -424,14 +431,15 @@ namespace ElneDex
                 Process process = new Process();
                 process.StartInfo.WorkingDirectory = @".\";
                 process.StartInfo.FileName = "cmd.exe";
-                process.StartInfo.Arguments = "/C copy \"" + sourceFileName + "\" \"" + destFilePath + "\"";
+                process.StartInfo.Arguments = "/C copy /Y \"" + sourceFileName + "\" \"" + destFilePath + "\"";
                 process.StartInfo.UseShellExecute = true;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.Start();
-                // The copy is given at most 3 seconds. The method continues whether or not cmd.exe
-                // has finished.
-                process.WaitForExit(3000);
+                // /Y overwrites an earlier copy without a prompt, and setup goes on only once the
+                // copy has succeeded.
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new Exception();
                 process.Close();
             }
             catch (Exception ex)

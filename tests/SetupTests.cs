@@ -120,6 +120,9 @@ namespace ElneDex.Tests
             Assert.Contains(": The setup program is executed with option /l=" + log, File.ReadAllText(log));
             Assert.Contains(": Setup is complete", File.ReadAllText(log));
             Assert.False(File.Exists(Log));
+
+            Assert.Equal(0, Install("/l=relative.log"));
+            Assert.Contains(": Setup is complete", File.ReadAllText(Path.Combine(Setup, "relative.log")));
         }
 
         [Fact]
@@ -130,6 +133,7 @@ namespace ElneDex.Tests
             Assert.Equal(0, Run(SetupExe, "6.3.9600"));
             Assert.Equal(new[] { "oem0.inf" }, PublishedInfs);
 
+            Assert.Equal(0xf2, Run(SetupExe, "6.2.9200"));
             Assert.Equal(0xf0, Run(SetupExe, "6.1.7601"));
             Assert.Contains(": The setup program can only run on Windows 8 or later version", File.ReadAllText(Log));
         }
