@@ -145,7 +145,6 @@ namespace ElneDex
         static string inf;
         static string hwId;
         static EXIT_CODE exitCode = EXIT_CODE.SUCCESS;
-        static DirectoryInfo directoryInfo;
         static bool bUninstall = false;
         static string installedDriverVersion = null;
         static string driverDirectory;
@@ -163,7 +162,7 @@ namespace ElneDex
                 installLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DravoliaMicro", deviceName);
                 if (!Directory.Exists(installLocation))
                 {
-                    directoryInfo = Directory.CreateDirectory(installLocation);
+                    Directory.CreateDirectory(installLocation);
                 }
                 // The default log path is set before the arguments are parsed, so a "/l=" option
                 // replaces it. Failures before this point are not logged, because WriteLog skips
