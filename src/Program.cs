@@ -320,9 +320,8 @@ namespace ElneDex
             try
             {
                 char[] delimiters = new char[] { '=', ' ' };
-                string iniFilePath;
                 // The INI is read from the executable's folder, not from the working directory.
-                iniFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), iniFileName);
+                string iniFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), iniFileName);
                 using (StreamReader iniFileReader = new StreamReader(iniFilePath))
                 {
                     while (iniFileReader.Peek() >= 0)
@@ -400,11 +399,9 @@ namespace ElneDex
         {
             try
             {
-                DateTime now = DateTime.Now;
                 // This is a 12-hour clock with an AM/PM marker, for example "3/7/2024 02:05:09
                 // PM".
-                string DatetimeString = "M/d/yyyy hh:mm:ss tt";
-                string dateTime = now.ToString(DatetimeString);
+                string dateTime = DateTime.Now.ToString("M/d/yyyy hh:mm:ss tt");
                 // Messages are dropped while no log path is known.
                 if (logFileName != null)
                 {
@@ -533,9 +530,7 @@ namespace ElneDex
             IntPtr deviceInfoSet = IntPtr.Zero;
             try
             {
-                uint deviceMemberIndex;
-                SP_DEVINFO_DATA deviceInfoData;
-                deviceInfoData = new SP_DEVINFO_DATA();
+                SP_DEVINFO_DATA deviceInfoData = new SP_DEVINFO_DATA();
                 deviceInfoData.cbSize = (UInt32)Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
                 byte[] myPropertyBuff = new byte[1024];
                 deviceInfoSet = SetupDiGetClassDevs(0, null, IntPtr.Zero, SDGCD_FLAGS.DIGCF_ALLCLASSES);
@@ -545,7 +540,7 @@ namespace ElneDex
                 {
                     throw new Exception();
                 }
-                deviceMemberIndex = 0;
+                uint deviceMemberIndex = 0;
                 while (SetupDiEnumDeviceInfo(deviceInfoSet, deviceMemberIndex, ref deviceInfoData))
                 {
                     RegistryValueKind PropertyRegDataType;
